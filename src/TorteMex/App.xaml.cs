@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TorteMex
+{
+    public partial class App : Application
+    {
+    }
+}
