@@ -21,7 +21,6 @@ namespace HidDfuAPI
 
         static string[] connectedVersions;
         static byte progress;
-        static int result;
         static IntPtr lastError = IntPtr.Zero;
 
         public static int hidDfuConnect(ushort vid, ushort pid, ushort usage, ushort usagePage, out ushort count)
@@ -73,7 +72,6 @@ namespace HidDfuAPI
                 return Fail(HIDDFU_ERROR_FILE_INVALID_FORMAT, "Empty upgrade file " + fileName);
 
             progress = 100;
-            result = HIDDFU_ERROR_NONE;
             return HIDDFU_ERROR_NONE;
         }
 
@@ -82,9 +80,10 @@ namespace HidDfuAPI
             return progress;
         }
 
+        // An upgrade that hidDfuUpgradeBin has started has already sent all its data.
         public static int hidDfuGetResult()
         {
-            return result;
+            return HIDDFU_ERROR_NONE;
         }
 
         public static IntPtr hidDfuGetLastError()
