@@ -114,7 +114,7 @@ namespace TorteMex
                 File.Delete(gFwFile);
             if (isDevConnected)
             {
-                UpgDisonnectDevice();
+                UpgDisconnectDevice();
                 Environment.Exit(0);
             }
         }
@@ -171,7 +171,7 @@ namespace TorteMex
                 spDevListVer.Children.Add(lbVer);
             }
 
-            UpgDisonnectDevice();
+            UpgDisconnectDevice();
 
             return true;
         }
@@ -188,7 +188,7 @@ namespace TorteMex
             return (count);
         }
 
-        private void UpgDisonnectDevice()
+        private void UpgDisconnectDevice()
         {
             int ret = (int)HidDfu.hidDfuDisconnect();
             HidDfuError(ret);
@@ -269,7 +269,7 @@ namespace TorteMex
             if (!UpgSetFirmwareFile(gFwFile))
             {
                 MessageBox.Show("Invalid upgrade file", "ERROR");
-                UpgDisonnectDevice();
+                UpgDisconnectDevice();
                 Button_Upgrade.Content = "Upgrade";
                 Button_Upgrade.IsEnabled = true;
                 btnRefresh.IsEnabled = true;
@@ -279,14 +279,14 @@ namespace TorteMex
             if (UpgWaitingComplete() != 0)
             {
                 MessageBox.Show(Marshal.PtrToStringAnsi(HidDfu.hidDfuGetLastError()), "ERROR");
-                UpgDisonnectDevice();
+                UpgDisconnectDevice();
                 Button_Upgrade.Content = "Upgrade";
                 Button_Upgrade.IsEnabled = true;
                 btnRefresh.IsEnabled = true;
                 return;
             }
 
-            UpgDisonnectDevice();
+            UpgDisconnectDevice();
             MessageBox.Show("Upgrade successful", "SUCCESS");
             CheckDevice();
             Button_Upgrade.Content = "Upgrade";
