@@ -79,7 +79,7 @@ namespace TorteMex
         {
             if (retVal != (int)HidDfuError_e.HIDDFU_ERROR_NONE)
             {
-                System.Console.WriteLine(HidDfuErrorString[0 - retVal]);
+                Console.WriteLine(HidDfuErrorString[0 - retVal]);
                 return true;
             }
             return false;
