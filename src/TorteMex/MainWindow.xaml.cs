@@ -180,7 +180,7 @@ namespace TorteMex
         private UInt16 UpgConnectDevice()
         {
             ushort count;
-            int ret = (int)HidDfu.hidDfuConnect(0x0A12, 0x1243, 0, 0xFF00, out count);
+            int ret = HidDfu.hidDfuConnect(0x0A12, 0x1243, 0, 0xFF00, out count);
             if (HidDfuError(ret))
                 return (0);
 
@@ -190,7 +190,7 @@ namespace TorteMex
 
         private void UpgDisconnectDevice()
         {
-            int ret = (int)HidDfu.hidDfuDisconnect();
+            int ret = HidDfu.hidDfuDisconnect();
             HidDfuError(ret);
 
             isDevConnected = false;
@@ -203,7 +203,7 @@ namespace TorteMex
             ushort verLen = 50;
             StringBuilder version = new StringBuilder(verLen);
 
-            ret = (int)HidDfu.hidDfuGetFirmwareVersions(version, out verLen, 0);
+            ret = HidDfu.hidDfuGetFirmwareVersions(version, out verLen, 0);
             if (HidDfuError(ret))
                 return (null);
 
@@ -224,7 +224,7 @@ namespace TorteMex
 
         private bool UpgSetFirmwareFile(string file)
         {
-            int ret = (int)HidDfu.hidDfuUpgradeBin(file);
+            int ret = HidDfu.hidDfuUpgradeBin(file);
             if (HidDfuError(ret))
                 return (false);
 
@@ -248,7 +248,7 @@ namespace TorteMex
             }
             while ((progress != 100) && (isDevConnected == true));
 
-            return (int)HidDfu.hidDfuGetResult();
+            return HidDfu.hidDfuGetResult();
         }
 
         private void Button_Upgrade_Click(object sender, RoutedEventArgs e)
