@@ -276,7 +276,7 @@ namespace TorteMex
                 return;
             }
 
-            if (UpgWaitingComplete() != 0)
+            if (UpgWaitingComplete() != (int)HidDfuError_e.HIDDFU_ERROR_NONE)
             {
                 MessageBox.Show(Marshal.PtrToStringAnsi(HidDfu.hidDfuGetLastError()), "ERROR");
                 UpgDisconnectDevice();
